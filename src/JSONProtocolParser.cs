@@ -583,6 +583,21 @@ public class JSONProtocolParser : ProtocolParser
 		message = (JSONMessage) messageType.allocateMessage();
 	}
 	/// <summary>
+	/// Hands each message of one frame to the listener; the message is reset once per frame, so
+	/// the records of a query result keep the fields of its first header.
+	/// </summary>
+	public void process(SimpleReadBuffer buffer, int remainingBytes, MessageHandler listener)
+	{
+		this.buffer = buffer;
+		this.remainingBytes = remainingBytes;
+		this.state = JSONProtocolParser.StreamState.start;
+		this.in_quote = false;
+		message.reset();
+		while (read(message)) {
+			listener.invoke(message);
+		}
+	}
+	/// <summary>
 	/// Reads one message from the buffer; returns false when the buffer runs out before a header
 	/// starts. The raw offset is only recorded outside in_sow so a record keeps the offset of the
 	/// whole frame.

@@ -1,0 +1,9 @@
+namespace AMPS.Client
+{
+	/// <summary>
+	/// A log of the bookmarks of received messages.
+	/// </summary>
+	public interface BookmarkStore
+	{
+	}
+}

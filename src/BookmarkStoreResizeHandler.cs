@@ -1,0 +1,9 @@
+namespace AMPS.Client
+{
+	/// <summary>
+	/// Asked by a bookmark log before it grows.
+	/// </summary>
+	public interface BookmarkStoreResizeHandler
+	{
+	}
+}
