@@ -388,9 +388,9 @@ public class JSONProtocolParser : ProtocolParser
 			case (byte) '8'  :
 			case (byte) '9'  :
 			{
-				// Only digits are consumed; a leading '-' stops the loop, so a negative number
-				// leaves the cursor on the '-' and the trailing scan in extractFieldValue skips
-				// the rest.
+				if (peekByte() == (byte) '-') {
+					getByte();
+				}
 				while ((remainingBytes > 0) && peekByte() >= '0' && peekByte() <= '9')  {
 					//get a char
 					getByte();
