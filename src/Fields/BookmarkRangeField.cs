@@ -49,13 +49,16 @@ namespace AMPS.Client.Fields
 			int i = 0;
 			for (; i < f.length && f.buffer[f.position + i] != (byte) '[' && f.buffer[f.position + i] != (byte) '('; i++) {
 			}
-			// With no bracket present nothing is copied and the previous contents and parse state
-			// stay as they were.
+			// With no bracket present nothing is copied and the range is left empty and invalid.
 			if (i < f.length) {
 				length = (f.length - i);
 				System.Array.Copy(f.buffer, f.position + (i), this.buffer, 0, length);
 				this.position = 0;
 				parse();
+			} else {
+				this.length = 0;
+				this.position = 0;
+				notValid();
 			}
 		}
 		public bool isValid()
@@ -84,9 +87,7 @@ namespace AMPS.Client.Fields
 			{
 				return false;
 			}
-			// The closing bracket is taken as the last byte in the buffer, which holds only while
-			// position is 0.
-			return buffer[length - 1] == (byte) ']';
+			return buffer[position + length - 1] == (byte) ']';
 		}
 		public bool isStartExclusive()
 		{
@@ -100,7 +101,7 @@ namespace AMPS.Client.Fields
 			if (!this.isValid()) {
 				return false;
 			}
-			return buffer[length - 1] == (byte) ')';
+			return buffer[position + length - 1] == (byte) ')';
 		}
 
 		/// <summary>
