@@ -545,8 +545,7 @@ namespace AMPS.Client
         {
             try
             {
-                // This returns the write queue size, the same as writeQueueSize.
-                return impl.writeQueueSize();
+                return impl.readQueueSize();
             }
             catch (NullReferenceException)
             {
