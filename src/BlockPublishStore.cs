@@ -150,6 +150,9 @@ namespace AMPS.Client
 			return sequence;
 		}
 
+		/// <summary>
+		/// Hands each kept message, oldest first, to the handler as one reused JSONMessage.
+		/// </summary>
 		public void replay(MessageHandler handler)
 		{
 			Message message = new JSONMessage(Encoding.UTF8, Encoding.UTF8);

@@ -249,11 +249,11 @@ namespace AMPS.Client
 		/// </summary>
 		private void read(Socket s, int version)
 		{
-			_threadCreatedHandler?.invoke();
 			ProtocolParser parser = _protocol.getMessageStream();
 			SimpleReadBuffer readBuffer = new SimpleReadBuffer();
 			byte[] frame = new byte[4096];
 			try {
+				_threadCreatedHandler?.invoke();
 				while (true) {
 					receive(s, frame, 4);
 					int length = Utilities.readInt32(frame, 0);
