@@ -10,12 +10,13 @@ namespace AMPS.Client
 	/// </summary>
 	public class JSONMessage : Message
 	{
-		private readonly (string key, Field field)[] _headers;
+		// each field with its key as written: "key":"
+		private readonly (byte[] key, Field field)[] _headers;
 		private readonly MemoryStream _header = new MemoryStream();
 
 		public JSONMessage(Encoding textEncoding, Encoding dataEncoding) : base(textEncoding, dataEncoding)
 		{
-			_headers = new (string, Field)[] { ("a", _AckType), ("bs", _BatchSize), ("bm", _Bookmark),
+			_headers = System.Array.ConvertAll(new (string key, Field field)[] { ("a", _AckType), ("bs", _BatchSize), ("bm", _Bookmark),
 				("client_name", _ClientName), ("c", _Command), ("cid", _CommandId), ("x", _CorrelationId),
 				("e", _Expiration), ("filter", _Filter), ("gseq", _GroupSeqNo), ("matches", _Matches),
 				("l", _Length), ("o", _Options), ("lp", _LeasePeriod), ("pw", _Password), ("query_id", _QueryId),
@@ -23,21 +24,22 @@ namespace AMPS.Client
 				("records_returned", _RecordsReturned), ("records_deleted", _RecordsDeleted), ("s", _Sequence),
 				("subs", _SubIds), ("k", _SowKey), ("sow_keys", _SowKeys), ("status", _Status), ("sub_id", _SubId),
 				("ts", _Timestamp), ("t", _Topic), ("topic_matches", _TopicMatches), ("top_n", _TopN),
-				("user_id", _UserId), ("v", _Version) };
+				("user_id", _UserId), ("v", _Version) },
+				h => (Encoding.ASCII.GetBytes("\"" + h.key + "\":\""), h.field));
 		}
 
 		public override SerializationResult serialize(MemoryStream stream)
 		{
 			_header.SetLength(0);
 			_header.WriteByte((byte) '{');
-			foreach ((string key, Field field) in _headers) {
+			foreach ((byte[] key, Field field) in _headers) {
 				if (field.length == 0) {
 					continue;
 				}
 				if (_header.Length > 1) {
 					_header.WriteByte((byte) ',');
 				}
-				_header.Write(Encoding.ASCII.GetBytes("\"" + key + "\":\""));
+				_header.Write(key);
 				for (int i = field.position; i < field.position + field.length; i++) {
 					if (field.buffer[i] == (byte) '"' || field.buffer[i] == (byte) '\\') {
 						_header.WriteByte((byte) '\\');
