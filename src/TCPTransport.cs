@@ -310,9 +310,11 @@ namespace AMPS.Client
                     Message.SerializationResult r = message.serialize(batchSendBuffer);
                     if (r == Message.SerializationResult.BufferTooSmall)
                     {
-                        // A message that did not fit into a non-empty batch is retried against an
-                        // emptied batch. If it did not fit even into an empty batch, it is sent
-                        // alone through the non-batch path, whose buffer grows as needed.
+                        // The reserved prefix is taken back first. A message that did not fit into
+                        // a non-empty batch is retried against an emptied batch. If it did not fit
+                        // even into an empty batch, it is sent alone through the non-batch path,
+                        // whose buffer grows as needed.
+                        batchSendBuffer.SetLength(oldPos);
                         if (oldPos != 0)
                         {
                             sendBatch();

@@ -101,6 +101,23 @@ namespace AMPS.Client
 		}
 
 		[Fact]
+		public void BatchedMessageTooLargeForTheBatchGoesOutWithNoEmptyFrame()
+		{
+			TCPTransport transport = this.transport();
+			Hooks hooks = new Hooks();
+			transport.setTransportFilter(hooks);
+			transport.connect(uri(_server));
+			transport.send(message(transport, Message.Commands.Subscribe));
+			transport.setBatchSend(128, 1000);
+			string large = new string('x', 200);
+			transport.sendWithoutRetry(message(transport, Message.Commands.Publish, "small"), true);
+			transport.sendWithoutRetry(message(transport, Message.Commands.Publish, large), true);
+			Assert.Equal("Publish orders small", next());
+			Assert.Equal("Publish orders " + large, next());
+			Assert.DoesNotContain("out ", hooks.seen);
+		}
+
+		[Fact]
 		public void SocketOptionsComeFromTheUri()
 		{
 			TCPTransport transport = this.transport("?tcp_nodelay=true&tcp_rcvbuf=4096");
