@@ -376,7 +376,7 @@ namespace AMPS.Client
         {
             lock (sendLock)
             {
-                if (batchSendBuffer != null && batchSendBuffer.Length > 0)
+                if ((batchSendBuffer != null && batchSendBuffer.Length > 0) || batchSendThread != null)
                 {
                     // schedule immediate batch send
                     batchSendThread.stop();

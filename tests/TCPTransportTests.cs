@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using AMPS.Client.Exceptions;
@@ -115,6 +116,28 @@ namespace AMPS.Client
 			Assert.Equal("Publish orders small", next());
 			Assert.Equal("Publish orders " + large, next());
 			Assert.DoesNotContain("out ", hooks.seen);
+		}
+
+		// Reads the thread of the transport's batch sender.
+		private class BatchingTransport : TCPTransport
+		{
+			public BatchingTransport() : base(new JSONProtocol(), new Properties()) { }
+			public Thread batchThread()
+			{
+				return (Thread) typeof(BatchSendThread).GetField("_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(batchSendThread);
+			}
+		}
+
+		[Fact]
+		public void SettingBatchSendAgainStopsTheEarlierBatchThread()
+		{
+			BatchingTransport transport = new BatchingTransport();
+			_transports.Add(transport);
+			transport.setBatchSend(64, 20);
+			Thread first = transport.batchThread();
+			transport.setBatchSend(64, 20);
+			Assert.False(first.IsAlive);
+			transport.setBatchSend(0, 0);
 		}
 
 		[Fact]
