@@ -3,7 +3,7 @@ using AMPS.Client.Exceptions;
 namespace AMPS.Client
 {
     /// <summary>
-    /// <para>This is a <see cref="PublishStore"/> that stores messages in memory.</para>
+    /// <para>This is a <see cref="BlockPublishStore"/> that stores messages in memory.</para>
     /// <para>The maximum size of the store is set when it is created through the
     /// <see cref="MemoryPublishStore(int, bool, int)"/> constructor.</para>
     /// <para>The contents of this store <b>are lost</b> when the application stops.</para>
