@@ -37,7 +37,7 @@ public class JSONProtocol : Protocol
 	 * Return a TCP framing handler for this message type */
 	public ProtocolParser getMessageStream() {
 		// Each call yields a new parser, each owning its own message instance.
-		return (ProtocolParser) new JSONProtocolParser(this);
+		return new JSONProtocolParser(this);
 	}
 }
 }

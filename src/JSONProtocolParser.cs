@@ -318,7 +318,7 @@ public class JSONProtocolParser : ProtocolParser
 		}
 		// invalid control char after backslash
 		// return 0
-		return (byte) 0;
+		return 0;
 	}
 	/*
 	 * Escape characters and unquotes the current field, destructively
@@ -367,7 +367,7 @@ public class JSONProtocolParser : ProtocolParser
 					scan_or_throw();
 					last = buffer.Position;
 				}
-				assertByte((byte) '\"');
+				assertByte(QUOTE);
 				// set position
 				if (remainingBytes <= 0) {
 					throw new AMPS.Client.Exceptions.StreamException("stream corruption: premature end of header");

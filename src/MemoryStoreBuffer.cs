@@ -109,26 +109,26 @@ namespace AMPS.Client
 			_position += outBytes.len;
 		}
 		public void putBytes(byte[] buffer, int position, int length) {
-			System.Array.Copy(buffer, (long) position, _buffer, _position, (long) length);
+			System.Array.Copy(buffer, position, _buffer, _position, length);
 			_position += length;
 		}
 		/// <summary>
 		/// A zero or negative length leaves the field's buffer and position untouched.
 		/// </summary>
 		public void getBytes(Field outField, int length) {
-			outField.length = (length);
+			outField.length = length;
 			if (outField.length > 0) {
 				// setting the buffer after the length
 				// because set() implementors might check the length in determining
 				// the buffer security
 				outField.buffer = _buffer;
-				outField.position = ((int) _position);
+				outField.position = (int) _position;
 				_position += outField.length;
 			}
 		}
 		public void zero(long offset, int length)
 		{
-			for (long i = 0; i < (long)length; i++){
+			for (long i = 0; i < length; i++){
 				_buffer[offset + i] = 0;
 			}
 		}

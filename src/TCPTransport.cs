@@ -521,7 +521,7 @@ namespace AMPS.Client
         /// <returns>AMPS.Client.Message.</returns>
         public Message allocateMessage()
         {
-            return (this.protocol.allocateMessage());
+            return this.protocol.allocateMessage();
         }
 
         /// <summary>

@@ -51,8 +51,8 @@ namespace AMPS.Client.Fields
 			}
 			// With no bracket present nothing is copied and the range is left empty and invalid.
 			if (i < f.length) {
-				length = (f.length - i);
-				System.Array.Copy(f.buffer, f.position + (i), this.buffer, 0, length);
+				length = f.length - i;
+				System.Array.Copy(f.buffer, f.position + i, this.buffer, 0, length);
 				this.position = 0;
 				parse();
 			} else {
@@ -199,7 +199,7 @@ namespace AMPS.Client.Fields
 				System.Array.Copy(_end.buffer, _end.position, newBuf, start_.length + 2, _end.length);
 				_end.set(newBuf, start_.length + 2, _end.length);
 				// Keeps the original closing bracket, so the end's inclusivity is unchanged.
-				newBuf[needed - 1] = (this.buffer[this.length - 1]);
+				newBuf[needed - 1] = this.buffer[this.length - 1];
 				this.set(newBuf, 0, needed);
 			}
 		}
