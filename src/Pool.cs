@@ -14,7 +14,7 @@ namespace AMPS.Client
 		private Queue<T> _freePool = new Queue<T>();
 				
 	
-		// Construct a pool */
+		// Construct a pool
 		public Pool(int initialSize)
 	    {
 	    	// A size below 1 would make grow add nothing and get would then fail on an empty

@@ -9,7 +9,7 @@ namespace AMPS.Client.Fields
 	/// </summary>
 	public class BookmarkRangeField : BookmarkField
 	{
-		// open bracket
+		// bytes the buffer can hold
 		private int _capacity;
 		/// <summary>
 		/// Offset of the open bracket in the buffer; -1 marks an invalid range.
